@@ -122,22 +122,22 @@ public sealed class RedisMessageBus : IMessageBus, IAsyncDisposable
     }
 
     /// <inheritdoc/>
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         if (_disposed)
-            return ValueTask.CompletedTask;
+            return;
         _disposed = true;
 
-        // Clearing only forgets the queues; they are not unsubscribed here, and a borrowed
-        // connection stays open so its subscriptions live on.
+        // Every tracked queue is unsubscribed before it is forgotten, so no handler of this bus
+        // receives again, even on a borrowed connection that stays open.
+        foreach (var queue in _queues.Values)
+            await queue.UnsubscribeAsync().ConfigureAwait(false);
         _queues.Clear();
 
         // Only a connection created by this bus is disposed; one supplied by the caller stays
         // under the caller's control.
         if (_ownsConnection)
-            return _connection.DisposeAsync();
-
-        return ValueTask.CompletedTask;
+            await _connection.DisposeAsync().ConfigureAwait(false);
     }
 
     // ──────────────────────────────────────────────
